@@ -26,7 +26,7 @@ internal static class ActiveObject
         CLSIDFromProgID(progId, out var clsid);
         // Throws when no instance of that server is registered as running; callers must catch that
         // rather than expect null.
-        GetActiveObject(ref clsid, nint.Zero, out var instance);
+        GetActiveObject(ref clsid, IntPtr.Zero, out var instance);
         return instance;
     }
 }

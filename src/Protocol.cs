@@ -16,7 +16,7 @@ public static class KlickerBle
 
 public enum CommandAction
 {
-    Hello, Next, Previous, First, Last, GoTo,
+    Hello, Pair, Next, Previous, First, Last, GoTo,
     StartFromBeginning, StartFromCurrent, End,
     BlackScreen, WhiteScreen, Resume, Thumbnails,
 }

@@ -111,8 +111,8 @@ internal sealed class TrayContext : ApplicationContext
         presentationItem.Visible = presentation is not null;
 
         var tip = "Lornenex – Code " + model.PairingCode + "\n" + model.StatusLine;
-        // NotifyIcon.Text throws on text of 128 characters or more, so the tooltip is cut to 127.
-        icon.Text = tip.Length > 127 ? tip[..127] : tip;
+        // NotifyIcon.Text throws on text of 64 characters or more, so the tooltip is cut to 63.
+        icon.Text = tip.Length > 63 ? tip[..63] : tip;
 
         // The form is null until first shown and reset to null when closed.
         form?.UpdateFrom(model);
