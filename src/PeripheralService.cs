@@ -191,16 +191,10 @@ public sealed class PeripheralService
 
         byte[] nameBytes = Encoding.UTF8.GetBytes(LocalName);
         int length = Math.Min(nameBytes.Length, 12);
-        // Step back over UTF-8 continuation bytes (10xxxxxx) left at the cut. Example:
-        // "Präsentation" is 13 bytes; a cut at 12 keeps whole characters, but a cut inside "ä" (C3
-        // A4) would leave C3 alone.
-        while (length > 0 && (nameBytes[length - 1] & 0xC0) == 0x80)
-        {
-            length--;
-        }
-        // After stepping back, a trailing lead byte (11xxxxxx) starts a character whose
-        // continuation was cut off, so it is dropped too; an ASCII byte below 0x80 stays.
-        if (length > 0 && nameBytes[length - 1] >= 0xC0)
+        // While the first byte left out is a UTF-8 continuation byte (10xxxxxx), the cut is inside a
+        // character, so step back to its lead byte. Example: "Präsentation" is 13 bytes; a cut at 12
+        // keeps whole characters, but a cut inside "ä" (C3 A4) would leave C3 alone.
+        while (length > 0 && length < nameBytes.Length && (nameBytes[length] & 0xC0) == 0x80)
         {
             length--;
         }

@@ -5,37 +5,45 @@ namespace Lornenex.Tests;
 
 public class TrayTests
 {
-    private static ToolStripItem MenuItem(UiThread ui, string text)
-    {
-        var icon = (NotifyIcon)typeof(TrayContext).GetField("icon", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(ui.Made)!;
-        return icon.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(item => item.Text == text);
-    }
+    private static T Field<T>(TrayContext tray, string name) =>
+        (T)typeof(TrayContext).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(tray)!;
 
-    private static string[] StatusWindowTexts() => Application.OpenForms.OfType<StatusForm>()
-        .SelectMany(form => form.Controls[0].Controls.Cast<Control>()).Select(control => control.Text).ToArray();
+    private static ToolStripItem MenuItem(TrayContext tray, string text) =>
+        Field<NotifyIcon>(tray, "icon").ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(item => item.Text == text);
+
+    /// <summary>Clicks "Beenden" and tells whether the tray asked its message loop to end.</summary>
+    private static bool Quit(TrayContext tray) => Ui.Invoke(() =>
+    {
+        bool ended = false;
+        tray.ThreadExit += (_, _) => ended = true;
+        MenuItem(tray, "Beenden").PerformClick();
+        Field<StatusForm?>(tray, "form")?.Close();
+        return ended && !Field<NotifyIcon>(tray, "icon").Visible;
+    });
 
     [Fact]
     public void StartShowsCodeAndReadyStatusAndQuitEndsTheTray()
     {
-        var ui = new UiThread(() => new TrayContext());
-        ui.Until(() => StatusWindowTexts().Contains("Bereit – warte auf iPhone oder Watch"), "the status window");
-        Assert.Contains(ui.Invoke(StatusWindowTexts), text => System.Text.RegularExpressions.Regex.IsMatch(text, @"^\d \d \d \d$"));
+        var tray = Ui.Invoke(() => new TrayContext());
+        string[] Texts() => Field<StatusForm?>(tray, "form")?.Controls[0].Controls.Cast<Control>().Select(control => control.Text).ToArray() ?? [];
 
-        ui.Invoke(() => { MenuItem(ui, "Beenden").PerformClick(); return 0; });
-        Assert.True(ui.Ended);
+        Ui.Until(() => Texts().Contains(Laptop.Ready), "the status window");
+        Assert.Contains(Ui.Invoke(Texts), text => System.Text.RegularExpressions.Regex.IsMatch(text, @"^\d \d \d \d$"));
+        Assert.True(Quit(tray));
     }
 
     [Fact]
     public void AutostartMenuWritesAndRemovesTheRunValue()
     {
         static object? RunValue() => Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")?.GetValue("Lornenex");
-        using var ui = new UiThread(() => new TrayContext());
-        var item = (ToolStripMenuItem)ui.Invoke(() => MenuItem(ui, "Mit Windows starten"));
-        ui.Until(() => item.Enabled && !item.Checked, "the autostart state");
+        var tray = Ui.Invoke(() => new TrayContext());
+        var item = (ToolStripMenuItem)Ui.Invoke(() => MenuItem(tray, "Mit Windows starten"));
+        Ui.Until(() => item.Enabled && !item.Checked, "the autostart state");
 
-        ui.Invoke(() => { item.PerformClick(); return 0; });
-        ui.Until(() => RunValue() is not null, "the Run value");
-        ui.Invoke(() => { item.PerformClick(); return 0; });
-        ui.Until(() => RunValue() is null, "the Run value to go");
+        Ui.Invoke(() => { item.PerformClick(); return 0; });
+        Ui.Until(() => RunValue() is not null, "the Run value");
+        Ui.Invoke(() => { item.PerformClick(); return 0; });
+        Ui.Until(() => RunValue() is null, "the Run value to go");
+        Quit(tray);
     }
 }
