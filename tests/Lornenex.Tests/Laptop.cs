@@ -64,7 +64,8 @@ internal sealed class TestPhone : IDisposable
 
     public TestPhone(int port) => tcp.Connect(IPAddress.Loopback, port);
 
-    /// <summary>How many notifications the last state or thumbnail came in.</summary>
+    /// <summary>The last message read, and how many notifications it came in.</summary>
+    public JsonElement Last { get; private set; }
     public int LastChunks { get; private set; }
 
     public (char Kind, byte[] Payload) Receive()
@@ -113,8 +114,8 @@ internal sealed class TestPhone : IDisposable
                 data.AddRange(payload.Skip(1));
                 if (payload[0] == 0) break;
             }
-            var message = JsonDocument.Parse(Encoding.UTF8.GetString(data.ToArray())).RootElement;
-            if (fits is null || fits(message)) return message;
+            Last = JsonDocument.Parse(Encoding.UTF8.GetString(data.ToArray())).RootElement;
+            if (fits is null || fits(Last)) return Last;
         }
     }
 
