@@ -18,11 +18,7 @@ internal sealed class Laptop : IDisposable
 
     public Laptop(BluetoothAdapter? adapter = null)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Environment.SetEnvironmentVariable("LORNENEX_BLE_PORT", Port.ToString());
+        Port = UseFreePort();
         BluetoothAdapter.Default = Adapter = adapter ?? new BluetoothAdapter();
 
         model = Ui.Invoke(() =>
@@ -32,6 +28,17 @@ internal sealed class Laptop : IDisposable
             return started;
         });
         Until(model => model.BluetoothStatus != "Bluetooth wird vorbereitet …");
+    }
+
+    /// <summary>Points the Bluetooth stand-in at a port that no one holds.</summary>
+    public static int UseFreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Environment.SetEnvironmentVariable("LORNENEX_BLE_PORT", port.ToString());
+        return port;
     }
 
     public T On<T>(Func<AppModel, T> read) => Ui.Invoke(() => read(model));

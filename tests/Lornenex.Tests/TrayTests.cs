@@ -5,6 +5,8 @@ namespace Lornenex.Tests;
 
 public class TrayTests
 {
+    public TrayTests() => Laptop.UseFreePort();
+
     private static T Field<T>(TrayContext tray, string name) =>
         (T)typeof(TrayContext).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(tray)!;
 
@@ -29,6 +31,8 @@ public class TrayTests
 
         Ui.Until(() => Texts().Contains(Laptop.Ready), "the status window");
         Assert.Contains(Ui.Invoke(Texts), text => System.Text.RegularExpressions.Regex.IsMatch(text, @"^\d \d \d \d$"));
+        // No browser here: the failure to open the help page is ignored.
+        Ui.Invoke(() => { MenuItem(tray, "Hilfe im Web").PerformClick(); return 0; });
         Assert.True(Quit(tray));
     }
 
