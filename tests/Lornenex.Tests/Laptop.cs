@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Windows.Devices.Bluetooth;
+using Windows.Devices.Bluetooth.GenericAttributeProfile;
 
 namespace Lornenex.Tests;
 
@@ -68,35 +69,25 @@ internal sealed class Laptop : IDisposable
 internal sealed class TestPhone : IDisposable
 {
     private readonly TcpClient tcp = new() { ReceiveTimeout = 10000 };
+    private readonly Phone frames;
 
-    public TestPhone(int port) => tcp.Connect(IPAddress.Loopback, port);
+    /// <summary>The frames are the stand-in's own, read and written from the phone's end.</summary>
+    public TestPhone(int port)
+    {
+        tcp.Connect(IPAddress.Loopback, port);
+        frames = new Phone(tcp);
+    }
 
     /// <summary>The last message read, and how many notifications it came in.</summary>
     public JsonElement Last { get; private set; }
     public int LastChunks { get; private set; }
 
-    public (char Kind, byte[] Payload) Receive()
-    {
-        byte[] header = Read(3);
-        return ((char)header[0], Read(header[1] << 8 | header[2]));
-    }
-
-    private byte[] Read(int count)
-    {
-        var data = new byte[count];
-        for (int read = 0, got; read < count; read += got)
-        {
-            got = tcp.GetStream().Read(data, read, count - read);
-            if (got == 0) throw new IOException("closed");
-        }
-        return data;
-    }
+    public (char Kind, byte[] Payload) Receive() => frames.Receive() ?? throw new IOException("closed");
 
     /// <summary>Writes bytes at an offset with response and returns the answer: 0 or the protocol error.</summary>
     public byte Write(int offset, byte[] data)
     {
-        byte[] frame = [(byte)'W', (byte)((data.Length + 2) >> 8), (byte)(data.Length + 2), (byte)(offset >> 8), (byte)offset, .. data];
-        tcp.GetStream().Write(frame, 0, frame.Length);
+        frames.Send('W', [(byte)(offset >> 8), (byte)offset, .. data]);
         while (true)
         {
             var (kind, payload) = Receive();
