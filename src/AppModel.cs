@@ -21,6 +21,7 @@ public sealed class AppModel : IDisposable
     private readonly Dictionary<string, string> clients = new Dictionary<string, string>();
     private readonly System.Windows.Forms.Timer pollTimer = new System.Windows.Forms.Timer { Interval = 1500 };
     private bool busy;
+    private bool forcePending;
 
     private const int ThumbnailWidth = 320;
     private string thumbsPath;
@@ -136,17 +137,22 @@ public sealed class AppModel : IDisposable
 
     void UpdatePolling() => pollTimer.Enabled = clients.Count > 0;
 
+    // A forced refresh asked for while another runs is carried out by the running one, so a phone
+    // that pairs during a poll still hears the authorized state.
     async void Refresh(bool force)
     {
+        forcePending |= force;
         if (busy) return;
         busy = true;
         try
         {
-            Apply(await controller.ReadAsync(), force);
+            var result = await controller.ReadAsync();
+            Apply(result, forcePending);
         }
         finally
         {
             busy = false;
+            forcePending = false;
         }
     }
 

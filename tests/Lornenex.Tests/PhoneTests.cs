@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Radios;
@@ -7,6 +8,9 @@ namespace Lornenex.Tests;
 public class PhoneTests
 {
     private static bool Authorized(System.Text.Json.JsonElement state) => state.GetProperty("authorized").GetBoolean();
+
+    private static T Private<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
 
     [Fact]
     public void PhonesAreGreetedAndPairOnlyWithTheRightCode()
@@ -27,6 +31,18 @@ public class PhoneTests
 
         using var named = laptop.Pair("Mein iPhone");
         laptop.Until(model => model.StatusLine == "Verbunden: Gerät, Mein iPhone");
+
+        // A phone that pairs while a poll still waits on PowerPoint hears the authorized state too.
+        using var gate = new ManualResetEventSlim();
+        object worker = laptop.On(model => Private<object>(Private<object>(model, "controller"), "worker"));
+        worker.GetType().GetMethod("Run")!.MakeGenericMethod(typeof(bool)).Invoke(worker, [new Func<bool>(() => gate.Wait(10000))]);
+        laptop.Until(model => Private<bool>(model, "busy"));
+        using var watch = laptop.Connect();
+        watch.State();
+        watch.Command(new { action = "pair", code, device = "Watch" });
+        laptop.Until(model => model.StatusLine == "Verbunden: Gerät, Mein iPhone, Watch");
+        gate.Set();
+        Assert.True(Authorized(watch.State(Authorized)));
     }
 
     [Fact]
