@@ -47,8 +47,8 @@ internal static class Autostart
                 var task = await StartupTask.GetAsync(TaskId);
                 if (on)
                 {
-                    // The user or policy may refuse; the returned state is not reflected back into
-                    // the menu check.
+                    // The user or policy may refuse; TrayContext reads the state back into the
+                    // menu check.
                     var state = await task.RequestEnableAsync();
                 }
                 else

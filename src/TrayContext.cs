@@ -56,11 +56,15 @@ internal sealed class TrayContext : ApplicationContext
         };
 
         // Skips the write while InitAutostartAsync sets Checked from the stored state, so loading
-        // does not write the setting back.
+        // does not write the setting back. After a write the state is read back, as the system or
+        // the user may have refused it.
         autostartItem.CheckedChanged += async (_, _) =>
         {
             if (!loadingAutostart)
+            {
                 await Autostart.SetAsync(autostartItem.Checked);
+                await InitAutostartAsync();
+            }
         };
 
         // Not awaited; the menu shows unchecked until the query returns, and the loading flag
