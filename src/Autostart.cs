@@ -49,7 +49,7 @@ internal static class Autostart
                 {
                     // The user or policy may refuse; TrayContext reads the state back into the
                     // menu check.
-                    var state = await task.RequestEnableAsync();
+                    await task.RequestEnableAsync();
                 }
                 else
                 {

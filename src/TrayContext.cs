@@ -90,8 +90,7 @@ internal sealed class TrayContext : ApplicationContext
         loadingAutostart = true;
         try
         {
-            var enabled = await Autostart.IsEnabledAsync();
-            autostartItem.Checked = enabled;
+            autostartItem.Checked = await Autostart.IsEnabledAsync();
         }
         catch
         {
