@@ -293,7 +293,7 @@ public sealed class PeripheralService
             {
                 fehler = GattProtocolError.InvalidOffset;
             }
-            else if ((long)request.Offset + chunk.Length > MaxAttributeLength)
+            else if (request.Offset + chunk.Length > MaxAttributeLength)
             {
                 fehler = GattProtocolError.InvalidAttributeValueLength;
             }
