@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using Lornenex;
 
 namespace Lornenex;
 
@@ -24,7 +23,7 @@ public sealed class AppModel : IDisposable
     private bool forcePending;
 
     private const int ThumbnailWidth = 320;
-    private string thumbsPath;
+    private string thumbsKey;
     private string readyDeck;
     private Dictionary<int, byte[]> thumbnails = new Dictionary<int, byte[]>();
     private CancellationTokenSource thumbsCancel;
@@ -174,10 +173,10 @@ public sealed class AppModel : IDisposable
     async void PrepareThumbnails(PowerPointController.Snapshot snapshot)
     {
         string key = snapshot.Path == null ? null : $"{snapshot.Path}|{snapshot.Total}";
-        if (key == thumbsPath || clients.Count == 0)
+        if (key == thumbsKey || clients.Count == 0)
             return;
 
-        thumbsPath = key;
+        thumbsKey = key;
         readyDeck = null;
         thumbnails = new Dictionary<int, byte[]>();
         thumbsCancel?.Cancel();
@@ -189,7 +188,7 @@ public sealed class AppModel : IDisposable
         for (int index = 1; index <= snapshot.Total; index++)
         {
             byte[] jpeg = await controller.ExportSlideAsync(snapshot.Path, index, ThumbnailWidth);
-            if (cancel.IsCancellationRequested || thumbsPath != key) return;
+            if (cancel.IsCancellationRequested || thumbsKey != key) return;
             if (jpeg == null) return; // kein PowerPoint oder Export nicht möglich: still bleiben
             images[index] = jpeg;
         }
