@@ -145,8 +145,7 @@ public sealed class AppModel : IDisposable
         busy = true;
         try
         {
-            var result = await controller.ReadAsync();
-            Apply(result, forcePending);
+            Apply(await controller.ReadAsync(), forcePending);
         }
         finally
         {
